@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace ServerUdp
 {
@@ -39,6 +40,7 @@ namespace ServerUdp
                     IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, serverPort);
                     // Blocks until a message returns on this socket from a remote host.
                     Byte[] receiveBytes = udpClient.Receive(ref RemoteIpEndPoint);                
+                    Console.WriteLine("Received from " + RemoteIpEndPoint.Address + ":" + RemoteIpEndPoint.Port + " : " + Encoding.UTF8.GetString(receiveBytes));
                 }
 
             }

@@ -1,10 +1,7 @@
 using System;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -61,20 +58,15 @@ namespace ServerUdp.Tests
             server.StandardInput.WriteLine("127.0.0.1");
             Assert.Equal(Prompt, readLine());
             Assert.Equal("Waiting for data...", readLine());
-            using (var sender = new UdpClient())
+            using (var sender = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
-                sender.Send(new byte[] { 1, 2 }, 2, new IPEndPoint(IPAddress.Loopback, 5010));
-                sender.Send(new byte[] { 3 }, 1, new IPEndPoint(IPAddress.Loopback, 5010));
+                int port = ((IPEndPoint)sender.Client.LocalEndPoint).Port;
+                foreach (string text in new[] { "one", "two" })
+                {
+                    sender.Send(System.Text.Encoding.UTF8.GetBytes(text), text.Length, new IPEndPoint(IPAddress.Loopback, 5010));
+                    Assert.Equal("Received from 127.0.0.1:" + port + " : " + text, readLine());
+                }
             }
-            // The socket's receive queue (tx_queue:rx_queue) empties once the server has read both.
-            string queue = null;
-            for (int tries = 0; tries < 50 && queue != "00000000:00000000"; tries++)
-            {
-                Thread.Sleep(100);
-                queue = File.ReadAllLines("/proc/net/udp").Single(l => l.Contains("0100007F:1392"))
-                    .Split(' ', StringSplitOptions.RemoveEmptyEntries)[4];
-            }
-            Assert.Equal("00000000:00000000", queue);
         }
 
         [Fact]
