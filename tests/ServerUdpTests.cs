@@ -63,7 +63,7 @@ namespace ServerUdp.Tests
                 int port = ((IPEndPoint)sender.Client.LocalEndPoint).Port;
                 foreach (string text in new[] { "one", "two" })
                 {
-                    sender.Send(System.Text.Encoding.UTF8.GetBytes(text), text.Length, new IPEndPoint(IPAddress.Loopback, 5010));
+                    sender.Send(System.Text.Encoding.UTF8.GetBytes(text), new IPEndPoint(IPAddress.Loopback, 5010));
                     Assert.Equal("Received from 127.0.0.1:" + port + " : " + text, readLine());
                 }
             }
